@@ -125,7 +125,7 @@ namespace ConsoleApplication1
         /// This reads on its own thread until Receive throws, for example when the socket is
         /// closed.
         /// </summary>
-        class ThreadReciveUDP
+        internal class ThreadReciveUDP
         {
             private System.Net.Sockets.UdpClient udp;
 
@@ -231,6 +231,9 @@ namespace ConsoleApplication1
                 int SERIALPort = SERIAL_PORT;                       // ローカルのSERIAL PORT番号
 
                 udpAT = new System.Net.Sockets.UdpClient(ATPort);             // set localPort
+                System.Net.Sockets.UdpClient udpSerial = new System.Net.Sockets.UdpClient(SERIALPort);
+                ThreadReciveUDP rcv = new ThreadReciveUDP();
+                rcv.RcvStart(udpSerial);
 
                 byte[] result = new byte[256];
 
@@ -239,6 +242,7 @@ namespace ConsoleApplication1
                 {
                     //リソースを解放する
                     udpAT.Close();
+                    udpSerial.Close();
                     return;
                 }
                 // The local serial port number goes out as a two-byte parameter.
@@ -328,10 +332,11 @@ namespace ConsoleApplication1
                 WheeleStop();
                 //リソースを解放する
                 udpAT.Close();
+                udpSerial.Close();
             }
         }
 
-        static bool RemoteATWrite(UdpClient udp, string host , int dport, byte[] cmd,ref byte[] result)
+        internal static bool RemoteATWrite(UdpClient udp, string host , int dport, byte[] cmd,ref byte[] result)
         {
             int retry;
 
@@ -379,7 +384,7 @@ namespace ConsoleApplication1
             // reply.
             return (retry > 0);
         }
-        static bool RemoteATWriteQue(UdpClient udp, string host, int dport, byte[] cmd, ref byte[] result)
+        internal static bool RemoteATWriteQue(UdpClient udp, string host, int dport, byte[] cmd, ref byte[] result)
         {
             int retry;
 
@@ -418,7 +423,7 @@ namespace ConsoleApplication1
             }
             return (retry > 0);
         }
-        static bool RemoteATWrite(UdpClient udp, string host, int dport, byte[] cmd, ushort param ,ref byte[] result)
+        internal static bool RemoteATWrite(UdpClient udp, string host, int dport, byte[] cmd, ushort param ,ref byte[] result)
         {
             int retry;
             byte[] buffer = new byte[256];
@@ -466,7 +471,7 @@ namespace ConsoleApplication1
             return (retry > 0);
         }
 
-        static bool RemoteATWrite(UdpClient udp, string host, int dport, byte[] cmd, string str, ref byte[] result)
+        internal static bool RemoteATWrite(UdpClient udp, string host, int dport, byte[] cmd, string str, ref byte[] result)
         {
             int       retry;
             int       i;
