@@ -93,8 +93,8 @@ drive left l "D0=4 D1=5 D2=5 D3=4"
 from=$(lines); printf f >&4
 if check "forward again" wait_line "$from" '^applied: D0=5 D1=4 D2=5 D3=4 ' 5; then
     start=$(now); printf s >&4
-    check "another key stops the wheels before the second is up" wait_line "$found" "$STOP" 5
-    check "... in $(($(now) - start)) ms" [ $(($(now) - start)) -lt 800 ]
+    wait_line "$found" "$STOP" 5; ms=$(($(now) - start))
+    check "another key stops the wheels before the second is up ($ms ms)" [ "$ms" -lt 800 ]
     wait_line "$found" "$STOP" 3   # the timer's own stop at the end of the second
 fi
 
