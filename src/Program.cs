@@ -39,7 +39,7 @@ namespace ConsoleApplication1
                 {
                     Program.movingTime = 0;
                     // The auto-stop sends its commands from the timer thread, while key handling
-                    // sends from the main thread over the same socket.
+                    // sends from the main thread over the same socket; both hold atLock to do so.
                     Program.WheeleStop();
                 }
             }
@@ -103,6 +103,11 @@ namespace ConsoleApplication1
         private static int remoteATPort = 3054;        // デフォルト相手先のAT
 
         private static UdpClient udpAT;
+        /// <summary>
+        /// Held while a group of AT commands goes out, so that the timer thread's auto-stop and the
+        /// key handling on the main thread do not share udpAT, the frame id or the arrays at once.
+        /// </summary>
+        private static readonly object atLock = new object();
 
         private static string remoteHost;   // remotehost モジュールのIPアドレス
 
@@ -114,12 +119,15 @@ namespace ConsoleApplication1
         /// </summary>
         public static void WheeleStop()
         {
-            byte[] result = new byte[256];
-            RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD04, ref result);
-            RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD14, ref result);
-            RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD24, ref result);
-            RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD34, ref result);
-            RemoteATWrite(udpAT, remoteHost, remoteATPort, ATAC, ref result);
+            lock (atLock)
+            {
+                byte[] result = new byte[256];
+                RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD04, ref result);
+                RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD14, ref result);
+                RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD24, ref result);
+                RemoteATWriteQue(udpAT, remoteHost, remoteATPort, ATD34, ref result);
+                RemoteATWrite(udpAT, remoteHost, remoteATPort, ATAC, ref result);
+            }
         }
         /// <summary>
         /// This reads on its own thread until Receive throws, for example when the socket is
@@ -265,6 +273,7 @@ namespace ConsoleApplication1
                         ConsoleKeyInfo key = new ConsoleKeyInfo();
                         key = Console.ReadKey(true);
 
+                        lock (atLock)
                         switch (key.Key)
                         {
                             case ConsoleKey.D8:

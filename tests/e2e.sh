@@ -90,6 +90,17 @@ drive back b "D0=4 D1=5 D2=4 D3=5"
 drive right r "D0=5 D1=4 D2=4 D3=5"
 drive left l "D0=4 D1=5 D2=5 D3=4"
 
+# A held R key: each turn's auto-stop falls due while the next key is sent. The module must see
+# only whole right turns and stops, never a mix of the two, and end stopped.
+held_r() { # from
+    local n=-1
+    while [ "$n" != "$(lines)" ]; do n=$(lines); sleep 1; done
+    tail -n +"$(($1 + 1))" "$work/module.log" | grep -vqE '^applied: D0=(5 D1=4 D2=4 D3=5|4 D1=4 D2=4 D3=4) ' && return 1
+    tail -n 1 "$work/module.log" | grep -qE "$STOP"
+}
+from=$(lines); printf 'rrrrrrrrrrrrrrrrrrrr' >&4
+check "held R: only whole turns and stops, then stopped" held_r "$from"
+
 from=$(lines); printf f >&4
 if check "forward again" wait_line "$from" '^applied: D0=5 D1=4 D2=5 D3=4 ' 5; then
     start=$(now); printf s >&4
