@@ -95,7 +95,7 @@ drive left l "D0=4 D1=5 D2=5 D3=4"
 held_r() { # from
     local n=-1
     while [ "$n" != "$(lines)" ]; do n=$(lines); sleep 1; done
-    tail -n +"$(($1 + 1))" "$work/module.log" | grep -vqE '^applied: D0=(5 D1=4 D2=4 D3=5|4 D1=4 D2=4 D3=4) ' && return 1
+    tail -n +"$(($1 + 1))" "$work/module.log" | grep -vqE "$STOP|^applied: D0=5 D1=4 D2=4 D3=5 " && return 1
     tail -n 1 "$work/module.log" | grep -qE "$STOP"
 }
 from=$(lines); printf 'rrrrrrrrrrrrrrrrrrrr' >&4
