@@ -21,8 +21,7 @@ namespace ConsoleApplication1
             TimerCallback tcb = new TimerCallback(TimerHandler01);
 
             // Timer オブジェクトの作成
-            Timer t = new Timer(tcb, null, 0, 10);
-            timer = t;
+            timer = new Timer(tcb, null, 0, 10);
         }
         /// <summary>
         /// This runs every 10 ms on a thread-pool thread. movingTime counts down by 10 per tick, so
@@ -235,11 +234,8 @@ namespace ConsoleApplication1
                     Console.WriteLine("相手先ポート番号を入力してください");
                     remoteSerialPort = int.Parse(Console.ReadLine());
                 }
-                int ATPort = ATCMD_PORT;                            // ローカルAT PORT番号
-                int SERIALPort = SERIAL_PORT;                       // ローカルのSERIAL PORT番号
-
-                udpAT = new System.Net.Sockets.UdpClient(ATPort);             // set localPort
-                System.Net.Sockets.UdpClient udpSerial = new System.Net.Sockets.UdpClient(SERIALPort);
+                udpAT = new System.Net.Sockets.UdpClient(ATCMD_PORT);             // set localPort
+                System.Net.Sockets.UdpClient udpSerial = new System.Net.Sockets.UdpClient(SERIAL_PORT);
                 ThreadReciveUDP rcv = new ThreadReciveUDP();
                 rcv.RcvStart(udpSerial);
 
@@ -254,7 +250,7 @@ namespace ConsoleApplication1
                     return;
                 }
                 // The local serial port number goes out as a two-byte parameter.
-                RemoteATWrite(udpAT, remoteHost, remoteATPort, ATDE, (ushort)SERIALPort, ref result);
+                RemoteATWrite(udpAT, remoteHost, remoteATPort, ATDE, SERIAL_PORT, ref result);
                 RemoteATWrite(udpAT, remoteHost, remoteATPort, ATIP0,ref result);
                 RemoteATWrite(udpAT, remoteHost, remoteATPort, ATBD9600, ref result);
                 // The wheels are set to a known stopped state before any key can start a move.
