@@ -266,8 +266,7 @@ namespace ConsoleApplication1
                 {
                     if (Console.KeyAvailable)
                     {
-                        ConsoleKeyInfo key = new ConsoleKeyInfo();
-                        key = Console.ReadKey(true);
+                        ConsoleKeyInfo key = Console.ReadKey(true);
 
                         lock (atLock)
                         switch (key.Key)
@@ -362,8 +361,7 @@ namespace ConsoleApplication1
                     udp.Send(cmd, cmd.Length, host, dport);
 
                     //受信
-                    IPEndPoint remoteEP = null;
-                    remoteEP = UDPRecive(udp, ref result,  1000);
+                    IPEndPoint remoteEP = UDPRecive(udp, ref result,  1000);
 
                     // A timeout ends the call at once with false, so the three tries are spent
                     // only on replies that do not match.
@@ -408,8 +406,7 @@ namespace ConsoleApplication1
                     udp.Send(cmd, cmd.Length, host, dport);
 
                     //受信
-                    IPEndPoint remoteEP = null;
-                    remoteEP = UDPRecive(udp, ref result, 1000);
+                    IPEndPoint remoteEP = UDPRecive(udp, ref result, 1000);
 
                     if (remoteEP == null) return false;
                     if (result[0] == 0x82 &&
@@ -455,8 +452,7 @@ namespace ConsoleApplication1
                     udp.Send(buffer, cmd.Length+2, host, dport);
 
                     //受信
-                    IPEndPoint remoteEP = null;
-                    remoteEP = UDPRecive(udp, ref result, 1000);
+                    IPEndPoint remoteEP = UDPRecive(udp, ref result, 1000);
 
                     if (remoteEP == null) return false;
                     if (result[0] == 0x82 &&
@@ -508,8 +504,7 @@ namespace ConsoleApplication1
                     udp.Send(buffer, cmd.Length + str.Length, host, dport);
 
                     //　受信
-                    IPEndPoint remoteEP = null;
-                    remoteEP = UDPRecive(udp, ref result,  1000);
+                    IPEndPoint remoteEP = UDPRecive(udp, ref result,  1000);
 
                     if (remoteEP == null) return false;
                     if (result[0] == 0x82 &&
