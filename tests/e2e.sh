@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# End-to-end run of the program against the module stand-in (stubs/Module), as shared/JOBS.md says:
+# End-to-end run of the program against the module stand-in (stubs/Module):
 # the program runs under `script` in a network namespace of its own, joined to the stand-in by a
 # veth pair, with a hosts file that maps this machine's name to the namespace's address. Needs root.
 set -u
